@@ -139,6 +139,8 @@ namespace Rallalix.Contract
                     return MessageType.PrepareCapture;
                 case "PrepareVocabulary":
                     return MessageType.PrepareVocabulary;
+                case "ProcessExit":
+                    return MessageType.ProcessExit;
                 case "ProcessText":
                     return MessageType.ProcessText;
                 case "QueryReady":
@@ -364,6 +366,9 @@ namespace Rallalix.Contract
                     return;
                 case MessageType.PrepareVocabulary:
                     JsonSerializer.Serialize(writer, "PrepareVocabulary", options);
+                    return;
+                case MessageType.ProcessExit:
+                    JsonSerializer.Serialize(writer, "ProcessExit", options);
                     return;
                 case MessageType.ProcessText:
                     JsonSerializer.Serialize(writer, "ProcessText", options);

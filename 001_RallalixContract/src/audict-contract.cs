@@ -50,11 +50,21 @@ namespace Rallalix.Contract
         [JsonPropertyName("accessibility")]
         public Schema7 Accessibility { get; set; }
 
+        [JsonPropertyName("inputMonitoring")]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+        public Schema7? InputMonitoring { get; set; }
+
         [JsonPropertyName("microphone")]
-        public Schema7 Microphone { get; set; }
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+        public Schema7? Microphone { get; set; }
+
+        [JsonPropertyName("postEvents")]
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+        public Schema7? PostEvents { get; set; }
 
         [JsonPropertyName("screenCapture")]
-        public Schema7 ScreenCapture { get; set; }
+        [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
+        public Schema7? ScreenCapture { get; set; }
     }
 
     public class Schema9
@@ -162,6 +172,7 @@ namespace Rallalix.Contract
                 TriggerConverter.Singleton,
                 StageConverter.Singleton,
                 StateConverter.Singleton,
+                ReasonUnionConverter.Singleton,
                 new DateOnlyConverter(),
                 new TimeOnlyConverter(),
                 IsoDateTimeOffsetConverter.Singleton
