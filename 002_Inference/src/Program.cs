@@ -13,15 +13,15 @@ static async Task<int> Run(string[] arguments)
     }
 
     var test = arguments.Length == 3 && arguments[2] == "--test-collect-garbage";
-    // Normal start needs a model path and a memory limit above 1 MiB, plus an optional third flag;
-    // anything else exits with 64.
-    if (arguments.Length != (test ? 3 : 2) || !int.TryParse(arguments[1], out var memoryLimitMiB) || memoryLimitMiB <= 1)
+    // Normal start needs the audio sessions folder and an owner pid above 1, plus an optional third
+    // flag; anything else exits with 64.
+    if (arguments.Length != (test ? 3 : 2) || !int.TryParse(arguments[1], out var ownerPid) || ownerPid <= 1)
     {
         return 64;
     }
 
     Console.OutputEncoding = new UTF8Encoding(false, true);
     Directory.SetCurrentDirectory(AppContext.BaseDirectory);
-    using var host = new InferenceHost(arguments[0], memoryLimitMiB, test);
+    using var host = new InferenceHost(arguments[0], ownerPid, test);
     return await host.Run();
 }

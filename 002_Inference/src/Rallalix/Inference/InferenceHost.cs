@@ -90,7 +90,7 @@ internal sealed class InferenceHost : IDisposable
                     case MessageType.Ping:
                         Ack(message);
                         break;
-                    case MessageType.ModelLoadRequest:
+                    case MessageType.LoadModel:
                         string? selectedEngine = payload.Engine == InferenceEngine.Parakeet ? "parakeet" : payload.Engine == InferenceEngine.WhisperCpp ? "whisperCpp" : null;
                         if (selectedEngine is null || !engines.Contains(selectedEngine))
                         {
@@ -105,15 +105,15 @@ internal sealed class InferenceHost : IDisposable
                         else engine.Load(payload.Path!);
                         Emit("ModelProgress", new { modelId = payload.ModelId, percent = 1, safeStatus = "ready" }, message.RequestId);
                         break;
-                    case MessageType.ModelUnload:
+                    case MessageType.UnloadModel:
                         UnloadAll();
                         Ack(message);
                         break;
-                    case MessageType.VocabularyUpdate:
+                    case MessageType.PrepareVocabulary:
                         if (parakeet.IsLoaded) parakeet.PrepareMode(ParakeetEngine.Hotwords(payload.Vocabulary ?? []).Length != 0);
                         Ack(message);
                         break;
-                    case MessageType.TranscribeRequest:
+                    case MessageType.Transcribe:
                         var sessionId = payload.SessionId!;
                         // The reader loop registers the source before the message is queued, so
                         // the lookup finds it unless the entry was removed after a failed enqueue.
@@ -123,7 +123,7 @@ internal sealed class InferenceHost : IDisposable
                             cancellation.Token.ThrowIfCancellationRequested();
                             bool vadUnavailable = false;
                             var vocabulary = payload.Vocabulary?.ToArray() ?? [];
-                            (string Text, double Start, double End) result;
+                            (string Text, double AudioMs, double InferenceMs) result;
                             // When a Parakeet model is loaded it takes precedence, and the
                             // Language setting is not passed to it.
                             if (parakeet.IsLoaded)
@@ -149,7 +149,7 @@ internal sealed class InferenceHost : IDisposable
                                 // result. A session cancelled after transcription finishes gets
                                 // CANCELLED rather than a result.
                                 cancellation.Token.ThrowIfCancellationRequested();
-                                Emit("TranscriptionResult", new { sessionId, text = result.Text, warningCodes = vadUnavailable ? new[] { "VAD_UNAVAILABLE" } : Array.Empty<string>(), timing = new { start = result.Start, end = result.End } }, message.RequestId);
+                                Emit("TranscriptionResult", new { sessionId, text = result.Text, warningCodes = vadUnavailable ? new[] { "VAD_UNAVAILABLE" } : Array.Empty<string>(), durations = new { audioMs = result.AudioMs, inferenceMs = result.InferenceMs } }, message.RequestId);
                             }
                         }
                         finally
@@ -164,11 +164,11 @@ internal sealed class InferenceHost : IDisposable
                             }
                         }
                         break;
-                    case MessageType.FlushQuiesce:
+                    case MessageType.Shutdown:
                         UnloadAll();
                         Ack(message);
                         break;
-                    case MessageType.ForceGc:
+                    case MessageType.CollectGarbage:
                         if (ForcedCollection.Collect(collectGarbage) is long bytes)
                             Emit("GarbageCollected", new { bytes }, message.RequestId);
                         else
@@ -193,7 +193,7 @@ internal sealed class InferenceHost : IDisposable
                 // Failures during loading or vocabulary preparation are reported as
                 // MODEL_LOAD_FAILED; all others are reported as TRANSCRIPTION_FAILED. Only the
                 // exception type name is written to stderr.
-                Fail(message, message.MessageType is MessageType.ModelLoadRequest or MessageType.VocabularyUpdate ? "MODEL_LOAD_FAILED" : "TRANSCRIPTION_FAILED");
+                Fail(message, message.MessageType is MessageType.LoadModel or MessageType.PrepareVocabulary ? "MODEL_LOAD_FAILED" : "TRANSCRIPTION_FAILED");
             }
         }
     }
@@ -252,18 +252,18 @@ internal sealed class InferenceHost : IDisposable
             }
         }, null, 0, 1000);
         FrameReader reader = new(Console.OpenStandardInput(), 1_048_576);
-        var first = await reader.ReadAsync();
+        var first = await reader.ReadLineAsync();
         var handshake = first is null ? null : JsonSerializer.Deserialize<JsonObject>(first);
-        // A first frame that is missing or is not a Handshake stops the helper from processing any
+        // A first frame that is missing or is not a hello stops the helper from processing any
         // further input.
-        if (handshake?["messageType"]?.GetValue<string>() != "Handshake")
+        if (handshake?["messageType"]?.GetValue<string>() != "hello")
             Emit("Error", new { safeCode = "CORRUPT_PROTOCOL", safeMessage = "Protokollstart blockiert." });
         else
         {
-            Emit("Handshake", new { owner = "Inference", state = "accepted", engines }, handshake["requestId"]?.GetValue<string>());
+            Emit("hello", new { owner = "Inference", state = "accepted", engines }, handshake["requestId"]?.GetValue<string>());
             var payload = handshake["payload"]!.AsObject();
             // A missing or non-long value, or one outside 0 to uint.MaxValue, is replaced by 0.
-            long ownerCreated = payload["ownerCreatedMonotonicNs"]!.AsValue().TryGetValue<long>(out var created) && created is >= 0 and <= uint.MaxValue ? created : 0;
+            long ownerCreated = payload["ownerCreatedMonotonicNs"]?.AsValue().TryGetValue<long>(out var created) == true && created is >= 0 and <= uint.MaxValue ? created : 0;
             ulong monotonicReceived = Now();
             // Wall time in nanoseconds, taken from milliseconds. For example, 1,700,000,000,000 ms
             // becomes 1.7e21 ns.
@@ -275,25 +275,25 @@ internal sealed class InferenceHost : IDisposable
             if (handshake["event"]?.GetValue<string>() == "Restart")
                 Emit("ProcessExit", new { sourcePid = ownerPid, helperInstanceId = instance, exitCode = 0, reason = 2, hadActiveSession = false }, (string)handshake["processExitRequestId"]!);
             string? json;
-            while ((json = await reader.ReadAsync()) is not null)
+            while ((json = await reader.ReadLineAsync()) is not null)
             {
                 var message = ContractMessage.FromJson(json);
                 // Cancel is handled directly on the reader loop, bypassing the queue, so it can
                 // take effect while the worker is busy.
-                if (message.MessageType == MessageType.Cancel)
+                if (message.MessageType == MessageType.CancelTranscription)
                 {
                     lock (gate)
                         if (message.Payload.SessionId is { } cancelled && sessions.TryGetValue(cancelled, out var session)) session.Cancel();
                     Ack(message);
                     continue;
                 }
-                if (message.MessageType == MessageType.TranscribeRequest)
+                if (message.MessageType == MessageType.Transcribe)
                     lock (gate) sessions[message.Payload.SessionId!] = new CancellationTokenSource();
                 // The bounded queue holds at most 64 commands. When it is full the message is
                 // rejected right away with BUSY, and the session registered for it is undone.
                 if (!commands.Writer.TryWrite(message))
                 {
-                    if (message.MessageType == MessageType.TranscribeRequest)
+                    if (message.MessageType == MessageType.Transcribe)
                         lock (gate)
                             if (sessions.Remove(message.Payload.SessionId!, out var dropped)) dropped.Dispose();
                     Fail(message, "BUSY");

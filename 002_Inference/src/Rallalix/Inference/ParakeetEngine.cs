@@ -281,7 +281,7 @@ internal sealed partial class ParakeetEngine : IDisposable
 
     public async Task<(string Text, double AudioMs, double InferenceMs)> Transcribe(string root, string sessionId, string path, string[] vocabulary, Func<float[], float[]>? prepare, CancellationToken cancellation)
     {
-        if (recognizer is null) throw new InvalidOperationException("MODEL_UNAVAILABLE");
+        if (this.recognizer is null) throw new InvalidOperationException("MODEL_UNAVAILABLE");
         var hotwords = string.Join('\n', Hotwords(vocabulary));
         using var audio = WaveInput.Open(root, sessionId, path);
         var samples = audio.ReadSamples();
