@@ -24,7 +24,10 @@ internal static class ContextReaderWorker
     {
         // Exit code 64 means the worker was started with unexpected arguments.
         if (args.Length != 1) return 64;
-        IUIAutomation automation = NativeUia.Create();
+        // Without a UI Automation client (Wine has none) every request is answered unavailable.
+        IUIAutomation? automation = null;
+        try { automation = NativeUia.Create(); }
+        catch (COMException) { }
         // Uses UTF-8 without a BOM, so the first reply line does not begin with a byte-order mark.
         StreamWriter output = new(Console.OpenStandardOutput(), new UTF8Encoding(false));
         // Answers requests one line at a time until the helper closes stdin. Each reply is a
@@ -38,7 +41,7 @@ internal static class ContextReaderWorker
         return 0;
     }
 
-    private static Dictionary<string, object> Answer(IUIAutomation automation, string line)
+    internal static Dictionary<string, object> Answer(IUIAutomation? automation, string line)
     {
         Dictionary<string, object> unavailable = new() { ["status"] = "unavailable" };
         string[] parts = line.Split(' ');
@@ -59,7 +62,7 @@ internal static class ContextReaderWorker
         // Reads nothing unless the target window is still in the foreground and still belongs to
         // the same process instance. This guards against focus moving or a process id being reused
         // between capture and read.
-        if (TargetNative.GetForegroundWindow() != identity.Window
+        if (automation is null || TargetNative.GetForegroundWindow() != identity.Window
             || TargetRegistry.Identity(identity.Window) != identity)
             return unavailable;
         try { return Read(automation, identity, flags); }

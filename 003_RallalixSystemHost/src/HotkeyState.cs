@@ -7,15 +7,15 @@ internal readonly record struct HotkeyDecision(bool Swallowed, Schema10? Action)
 internal sealed class HotkeyState
 {
     /// <summary>
-    /// Shortcuts are matched in this order, so Cancel wins over Start when both share a binding.
+    /// Shortcuts are matched in this order, so Cancel wins over Record when both share a binding.
     /// </summary>
     private static readonly Schema10[] Priority =
     [
         Schema10.Cancel,
-        Schema10.Resume,
-        Schema10.Start,
-        Schema10.Export,
-        Schema10.Transform,
+        Schema10.History,
+        Schema10.Record,
+        Schema10.Repaste,
+        Schema10.Mode,
     ];
 
     /// <summary>
@@ -37,7 +37,7 @@ internal sealed class HotkeyState
     public bool IsHeldKey(int key)
     {
         if (held is null) return false;
-        if (held.Trigger == Trigger.Hold && held.KeyCode == key) return true;
+        if (held.Trigger == Trigger.Key && held.KeyCode == key) return true;
         // Maps either left or right key of a pair to its modifier bit: 1, 2, 4, 8.
         var bit = key switch
         {
@@ -63,7 +63,7 @@ internal sealed class HotkeyState
             // Non-positive releases are ignored, and zero means nothing recorded yet.
             if (first is 0 || release < first) first = release;
         }
-        if (held.Trigger == Trigger.Hold)
+        if (held.Trigger == Trigger.Key)
         {
             var key = (int)held.KeyCode!.Value;
             if (before[key] && !after[key]) Include(releases[key]);
@@ -89,7 +89,7 @@ internal sealed class HotkeyState
     /// </summary>
     public void Reconcile(ReadOnlySpan<bool> keys, ulong timestamp)
     {
-        if (held is not null && ((held.Trigger == Trigger.Hold && !keys[(int)held.KeyCode!.Value]) ||
+        if (held is not null && ((held.Trigger == Trigger.Key && !keys[(int)held.KeyCode!.Value]) ||
             (Modifiers(keys) & held.Modifiers) != held.Modifiers))
             Release(timestamp);
         for (var key = 0; key < 256; key++)
@@ -115,42 +115,42 @@ internal sealed class HotkeyState
         this.previousModifiers = modifiers;
         // Without a physical flag, a modifier event is an up when any previously set bit has
         // cleared.
-        var modifierUp = kind == Kind.ModifierState &&
+        var modifierUp = kind == Kind.Flags &&
             !(physicalDown ?? ((previousModifiers & ~modifiers) == 0));
-        if (kind == Kind.Keyup || modifierUp)
+        if (kind == Kind.Up || modifierUp)
         {
             var wasSwallowed = swallowed[keyCode];
             swallowed[keyCode] = false;
-            if ((held?.Trigger == Trigger.Hold && held.KeyCode == keyCode) ||
+            if ((held?.Trigger == Trigger.Key && held.KeyCode == keyCode) ||
                 (held is not null && (modifiers & held.Modifiers) != held.Modifiers))
                 Release(timestamp);
             return new(wasSwallowed, null);
         }
-        if (kind == Kind.ModifierState && held is not null && (modifiers & held.Modifiers) != held.Modifiers)
+        if (kind == Kind.Flags && held is not null && (modifiers & held.Modifiers) != held.Modifiers)
             Release(timestamp);
         if (Suspended)
-            return new((kind is Kind.Keydown or Kind.ModifierState) && repeat && swallowed[keyCode], null);
+            return new((kind is Kind.Down or Kind.Flags) && repeat && swallowed[keyCode], null);
         foreach (var action in Priority)
         {
             foreach (var shortcut in shortcuts)
             {
                 if (shortcut.Action != action) continue;
-                var matches = shortcut.Trigger == Trigger.Hold
-                    ? kind == Kind.Keydown && shortcut.KeyCode == keyCode && shortcut.Modifiers == modifiers
-                    : kind == Kind.ModifierState && shortcut.Modifiers == modifiers && previousModifiers != modifiers;
+                var matches = shortcut.Trigger == Trigger.Key
+                    ? kind == Kind.Down && shortcut.KeyCode == keyCode && shortcut.Modifiers == modifiers
+                    : kind == Kind.Flags && shortcut.Modifiers == modifiers && previousModifiers != modifiers;
                 // Cancel is ignored outside dictation.
                 if (!matches || (action == Schema10.Cancel && !DictationActive) ||
-                    (action == Schema10.Export && OwnWindowFocused) ||
-                    (action is Schema10.Start && OwnWindowFocused && !DictationActive)) continue;
-                if (kind is Kind.Keydown or Kind.ModifierState) swallowed[keyCode] = true;
+                    (action == Schema10.Repaste && OwnWindowFocused) ||
+                    (action is Schema10.Record && OwnWindowFocused && !DictationActive)) continue;
+                if (kind is Kind.Down or Kind.Flags) swallowed[keyCode] = true;
                 // Repeats are swallowed but never re-fire the action or count another cancel.
                 if (repeat)
                     return new(true, null);
                 if (action == Schema10.Cancel)
                     CancelCount++;
-                // In hold mode only the first Start records the held shortcut; release comes from
+                // In push-to-talk mode only the first Record records the held shortcut; release comes from
                 // keyup or modifier loss.
-                if (action == Schema10.Start && Mode == Mode.Hold && !HotkeyDown)
+                if (action == Schema10.Record && Mode == Mode.PushToTalk && !HotkeyDown)
                 {
                     HotkeyDown = true;
                     HotkeyTimestamp = timestamp;
@@ -159,7 +159,7 @@ internal sealed class HotkeyState
                 return new(true, action);
             }
         }
-        return new((kind is Kind.Keydown or Kind.ModifierState) && repeat && swallowed[keyCode], null);
+        return new((kind is Kind.Down or Kind.Flags) && repeat && swallowed[keyCode], null);
     }
     private void Release(ulong timestamp)
     {

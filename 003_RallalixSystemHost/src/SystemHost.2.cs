@@ -46,6 +46,68 @@ internal sealed class SystemHost
     }
 
     /// <summary>
+    /// The first frame must be hello, else CORRUPT_PROTOCOL ends the start. After the reply the
+    /// raw observer and the keyboard hook are installed (skipped with install false, where no
+    /// user32 exists), and every later frame goes to Handle until input ends or Stop is called.
+    /// The exit code is the one Stop kept: 0, 79 for output, 80 for a failed source.
+    /// </summary>
+    public async Task<int> Run(Stream input, bool install = true)
+    {
+        using Process owner = Process.GetProcessById(ownerPid);
+        FrameReader reader = new(input, 1_048_576);
+        Task writer = WriteOutput();
+        static void Invalid() => Console.Error.WriteLine("SYSTEM_FRAME_INVALID");
+        ContractMessage? hello = await reader.ReadMessageAsync(Invalid);
+        if (hello?.MessageType != MessageType.Hello)
+        {
+            Emit("Error", new
+            {
+                code = "CORRUPT_PROTOCOL",
+                message = "Protokollstart blockiert."
+            });
+        }
+        else
+        {
+            Emit("hello", new
+            {
+                owner = "SystemHost",
+                state = "accepted"
+            }, hello.RequestId);
+            raw = new RawKeyboardObserver();
+            hook = new KeyboardHook(events, raw);
+            if (install)
+            {
+                raw.Start();
+                hook.Start();
+            }
+            Task monitor = Monitor(owner);
+            Task stopped = Task.Delay(Timeout.Infinite, stopping.Token);
+            Task<ContractMessage?> next = reader.ReadMessageAsync(Invalid);
+            while (await Task.WhenAny(next, stopped) == next && await next is ContractMessage message)
+            {
+                try
+                {
+                    await Handle(message);
+                }
+                catch (Exception exception)
+                {
+                    Console.Error.WriteLine("SYSTEM_COMMAND_FAILED:" + exception.GetType().Name);
+                }
+                next = reader.ReadMessageAsync(Invalid);
+            }
+            Stop(0);
+            await monitor;
+            if (paste is not null) await paste.Close();
+            hook.Dispose();
+            raw.Dispose();
+            clipboard?.Dispose();
+        }
+        output.Writer.TryComplete();
+        await writer;
+        return exitCode;
+    }
+
+    /// <summary>
     /// Marks one context-name extraction as cancelled. Only the session that started it may cancel
     /// it through CancelContextNames. The flag is read from the worker thread, so it is written
     /// with Interlocked and read with Volatile.
@@ -321,10 +383,10 @@ internal sealed class SystemHost
                     message.Payload.BrowserConsent;
                 bool permitted = name switch
                 {
-                    "chrome.exe" => consent?.Contains(Schema24.ContentChrome) == true,
-                    "msedge.exe" => consent?.Contains(Schema24.ContentEdge) == true,
+                    "chrome.exe" => consent?.Contains(Schema24.ChromeExe) == true,
+                    "msedge.exe" => consent?.Contains(Schema24.MsedgeExe) == true,
                     "firefox.exe" => consent?.Contains(
-                        Schema24.ContentFirefox
+                        Schema24.FirefoxExe
                     ) == true,
                     _ => false
                 };
@@ -334,7 +396,8 @@ internal sealed class SystemHost
                         target,
                         Allowed,
                         Focused,
-                        allowFirefox: true
+                        allowFirefox: true,
+                        pageText: true
                     );
                 }
             }
@@ -543,7 +606,7 @@ internal sealed class SystemHost
                     image = new
                     {
                         mimeType = "image/jpeg",
-                        bytesBase64 = image
+                        data = image
                     }
                 }
                 : new
@@ -660,7 +723,7 @@ internal sealed class SystemHost
             state["gap"] = current.Gap;
             state["keyState"] = new
             {
-                pressedKeyCodes = Enumerable.Range(0, 256).Where(current.Contains).ToArray(),
+                pressedKeys = Enumerable.Range(0, 256).Where(current.Contains).ToArray(),
                 hotkeyDown = current.HotkeyDown,
                 hotkeyTimestamp = Ns(current.HotkeyTimestamp),
                 cancelCount = current.CancelCount,
@@ -1022,7 +1085,7 @@ internal sealed class SystemHost
                     );
                 }
                 break;
-            case MessageType.CheckReady:
+            case MessageType.QueryReady:
                 Emit(
                     "IsReady",
                     new
@@ -1035,25 +1098,25 @@ internal sealed class SystemHost
                     message.RequestId
                 );
                 break;
-            case MessageType.CheckBrowser:
+            case MessageType.GetBrowserAccess:
                 Emit("BrowserAccess", new
                 {
                     apps = BrowserAccess.Installed()
                 }, message.RequestId);
                 break;
-            case MessageType.GrantBrowserAccess:
+            case MessageType.SetBrowserAccess:
                 Emit("Error", new
                 {
                     code = "BROWSER_ACCESS_UNSUPPORTED",
                     message = "Windows-Kontextfreigaben werden von Audict verwaltet."
                 }, message.RequestId);
                 break;
-            case MessageType.ReadOutputVolume:
-            case MessageType.WriteOutputVolume:
+            case MessageType.GetOutputVolume:
+            case MessageType.SetOutputVolume:
                 try
                 {
                     OutputVolumeState volume =
-                        message.MessageType == MessageType.ReadOutputVolume
+                        message.MessageType == MessageType.GetOutputVolume
                         ? SystemOutputVolume.Read()
                         : SystemOutputVolume.Write(
                             payload.DeviceId!,
@@ -1081,7 +1144,7 @@ internal sealed class SystemHost
                     }, message.RequestId);
                 }
                 break;
-            case MessageType.CheckPermissions:
+            case MessageType.GetPermissions:
                 Emit(
                     "Permissions",
                     Permissions(),
@@ -1099,14 +1162,14 @@ internal sealed class SystemHost
                     message.RequestId
                 );
                 break;
-            case MessageType.ClockOffset:
+            case MessageType.ClockSyncApply:
                 clock.Apply(
                     ulong.Parse(payload.MainNs!, CultureInfo.InvariantCulture),
                     ulong.Parse(payload.PeerNs!, CultureInfo.InvariantCulture)
                 );
                 Ack(message);
                 break;
-            case MessageType.CheckSystemHotkeys:
+            case MessageType.GetSystemHotkeys:
                 Emit(
                     "SystemHotkeys",
                     new
@@ -1117,7 +1180,7 @@ internal sealed class SystemHost
                     message.RequestId
                 );
                 break;
-            case MessageType.ReadKeyNames:
+            case MessageType.GetKeyNames:
                 Emit(
                     "KeyNames",
                     new
@@ -1127,7 +1190,7 @@ internal sealed class SystemHost
                     message.RequestId
                 );
                 break;
-            case MessageType.ConfigureShortcuts:
+            case MessageType.UpdateHotkeyConfig:
                 await hook!.UpdateState(
                     state =>
                         state.Configure(payload.Shortcuts!, payload.Mode!.Value)
@@ -1135,7 +1198,7 @@ internal sealed class SystemHost
                     .WaitAsync(TimeSpan.FromSeconds(2));
                 Ack(message);
                 break;
-            case MessageType.UpdateRuntimeState:
+            case MessageType.UpdateDictationState:
                 // The registry is updated before the hook state.
                 targets.OwnWindowFocused = payload.OwnWindowFocused!.Value;
                 await hook!.UpdateState(
@@ -1149,7 +1212,7 @@ internal sealed class SystemHost
                     .WaitAsync(TimeSpan.FromSeconds(2));
                 Ack(message);
                 break;
-            case MessageType.QueryStaleKeys:
+            case MessageType.CheckStaleKeys:
                 int[] stale = await hook!.PressedKeys()
                     .WaitAsync(TimeSpan.FromSeconds(2));
                 Emit("StaleKeys", new { keyCodes = stale }, message.RequestId);
