@@ -121,7 +121,7 @@ internal sealed class ScreenContext
         }
         finally
         {
-            WindowsNative.DeleteObject(bitmap);
+            ClipboardNative.DeleteObject(bitmap);
             WindowsNative.DeleteDC(memory);
             WindowsNative.ReleaseDC(0, screen);
         }
@@ -161,8 +161,6 @@ internal static partial class WindowsNative
     [DllImport("gdi32.dll")]
     public static extern int GetDIBits(nint dc, nint bitmap, uint start, uint lines, byte[] bits, ref DibHeader header,
         uint usage);
-    [DllImport("gdi32.dll")]
-    public static extern bool DeleteObject(nint gdiObject);
     [DllImport("gdi32.dll")]
     public static extern bool DeleteDC(nint dc);
 }
