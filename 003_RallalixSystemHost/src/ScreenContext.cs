@@ -96,8 +96,20 @@ internal sealed class ScreenContext
         }
     }
 
-    /// <summary>Copies the window's screen rectangle as top-down 32-bit BGRA pixels.</summary>
+    /// <summary>
+    /// Runs the copy per-monitor DPI aware (v2) on this thread, so that on a scaled display the
+    /// window rectangle is in the same physical pixels that BitBlt copies; the thread's previous
+    /// awareness is restored afterwards.
+    /// </summary>
     private static (byte[] Pixels, int Width, int Height) Capture(nint window)
+    {
+        nint awareness = WindowsNative.SetThreadDpiAwarenessContext(WindowsNative.PerMonitorAwareV2);
+        try { return Copy(window); }
+        finally { if (awareness != 0) WindowsNative.SetThreadDpiAwarenessContext(awareness); }
+    }
+
+    /// <summary>Copies the window's screen rectangle as top-down 32-bit BGRA pixels.</summary>
+    private static (byte[] Pixels, int Width, int Height) Copy(nint window)
     {
         if (!WindowsNative.GetWindowRect(window, out WindowsNative.ScreenRect rect)) throw new Win32Exception();
         int width = rect.Right - rect.Left, height = rect.Bottom - rect.Top;
@@ -131,6 +143,8 @@ internal sealed class ScreenContext
 internal static partial class WindowsNative
 {
     public const uint SourceCopy = 0x00CC0020, CaptureBlt = 0x40000000;
+    /// <summary>DPI_AWARENESS_CONTEXT_PER_MONITOR_AWARE_V2.</summary>
+    public const nint PerMonitorAwareV2 = -4;
 
     [StructLayout(LayoutKind.Sequential)]
     public struct ScreenRect { public int Left, Top, Right, Bottom; }
@@ -145,6 +159,8 @@ internal static partial class WindowsNative
 
     [DllImport("user32.dll", SetLastError = true)]
     public static extern bool GetWindowRect(nint window, out ScreenRect rect);
+    [DllImport("user32.dll")]
+    public static extern nint SetThreadDpiAwarenessContext(nint context);
     [DllImport("user32.dll")]
     public static extern nint GetDC(nint window);
     [DllImport("user32.dll")]

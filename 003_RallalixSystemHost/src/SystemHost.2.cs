@@ -47,8 +47,9 @@ internal sealed class SystemHost
 
     /// <summary>
     /// The first frame must be hello, else CORRUPT_PROTOCOL ends the start. After the reply the
-    /// raw observer and the keyboard hook are installed (skipped with install false, where no
-    /// user32 exists), and every later frame goes to Handle until input ends or Stop is called.
+    /// raw observer and the keyboard hook are installed and the context-reader worker is started
+    /// (skipped with install false, where no user32 exists), and every later frame goes to Handle
+    /// until input ends or Stop is called.
     /// The exit code is the one Stop kept: 0, 79 for output, 80 for a failed source.
     /// </summary>
     public async Task<int> Run(Stream input, bool install = true)
@@ -79,6 +80,9 @@ internal sealed class SystemHost
             {
                 raw.Start();
                 hook.Start();
+                // Warms the context-reader worker off the input loop, so the first capture with
+                // context flags does not pay for starting it.
+                _ = Task.Run(ContextReader.Prepare);
             }
             Task monitor = Monitor(owner);
             Task stopped = Task.Delay(Timeout.Infinite, stopping.Token);
