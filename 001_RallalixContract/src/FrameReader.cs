@@ -37,12 +37,17 @@ public sealed class FrameReader
     }
     public async Task<ContractMessage?> ReadMessageAsync(Action invalid)
     {
-        while (await ReadLineAsync() is { } line) {
+        while (true) {
+            // A line that is not valid UTF-8 has been read whole before decoding fails, so it is
+            // skipped like any other bad line.
+            string? line;
+            try { line = await ReadLineAsync(); }
+            catch (DecoderFallbackException) { invalid(); continue; }
+            if (line is null) return null;
             // A bad line calls invalid and the loop moves on, while a line over the byte limit
             // throws out of ReadLineAsync uncaught.
             try { return ContractMessage.FromJson(line); }
             catch (Exception exception) when (exception is FormatException or JsonException) { invalid(); }
         }
-        return null;
     }
 }

@@ -35,11 +35,11 @@ public class ContractTests
     [Fact]
     public async Task FrameReaderHandsBackFramesSkipsInvalidLinesAndStopsPastItsLimit()
     {
-        var text = "not json\n" + Frame("Ping", "{\"sequence\":7}") + "\n";
-        var reader = new FrameReader(new MemoryStream(Encoding.UTF8.GetBytes(text)));
+        byte[] text = [.. Encoding.UTF8.GetBytes("not json\n"), 0xFF, (byte)'\n', .. Encoding.UTF8.GetBytes(Frame("Ping", "{\"sequence\":7}") + "\n")];
+        var reader = new FrameReader(new MemoryStream(text));
         int invalid = 0;
         var message = await reader.ReadMessageAsync(() => invalid++);
-        Assert.Equal(1, invalid);
+        Assert.Equal(2, invalid);
         Assert.Equal(7, message!.Payload.Sequence);
         Assert.Null(await reader.ReadMessageAsync(() => invalid++));
 
