@@ -8,6 +8,9 @@ internal sealed class PasteOperations
     {
         lock (gate)
         {
+            // A full table of 64 entries first drops its finished operations, so a long session
+            // keeps pasting without a release.
+            if (operations.Count >= 64) foreach (var done in operations.Values.Where(static value => value.Finished).ToArray()) operations.Remove(done.Id);
             // Refuses a duplicate id, a full table of 64 entries, or any reservation while another
             // operation is still unfinished, so at most one paste runs at a time.
             if (operations.ContainsKey(id) || operations.Count >= 64 || operations.Values.Any(static value => !value.Finished)) return null;

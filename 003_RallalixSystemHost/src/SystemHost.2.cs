@@ -248,6 +248,12 @@ internal sealed class SystemHost
                 catch (OperationCanceledException)
                 {
                 }
+                catch (Exception exception)
+                {
+                    // Any other failure keeps the preset "unavailable" value, so the caller still
+                    // gets its reply.
+                    Console.Error.WriteLine("CORRECTION_FIELD_FAILED:" + exception.GetType().Name);
+                }
                 finally
                 {
                     // The worker is cancelled on every exit path. Its token source is disposed
@@ -340,7 +346,7 @@ internal sealed class SystemHost
             Emit("ContextNamesExtracted", new
             {
                 sessionId = session,
-                empty = names is not null,
+                empty = names is not { Length: > 0 },
                 names = names ?? Array.Empty<string>()
             }, message.RequestId);
         }

@@ -22,6 +22,7 @@ public class ContextNamesTests
         host.Send("ExtractContextNames", $"{{\"sessionId\":\"s\",\"texts\":{Texts(text)},\"language\":\"{language}\"}}", "n");
         var frame = host.Next("ContextNamesExtracted");
         Assert.Equal("n", frame.GetProperty("requestId").GetString());
+        Assert.Equal(name is null, frame.GetProperty("payload").GetProperty("empty").GetBoolean());
         if (name is null) Assert.Empty(Names(frame));
         else Assert.Contains(name, Names(frame));
         host.Close();

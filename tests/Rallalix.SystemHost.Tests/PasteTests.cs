@@ -26,7 +26,12 @@ public class PasteTests
 
         operations.Release("s1");
         operations.Release("s2");
-        Assert.NotNull(operations.Reserve("p1", "s3"));
+        var third = operations.Reserve("p1", "s3");
+        Assert.NotNull(third);
+        // Once the table holds 64 finished pastes, the session's next one still goes through.
+        for (int index = 1; index < 64; index++) { third.Finish(); third = operations.Reserve($"q{index}", "s3")!; }
+        third.Finish();
+        Assert.NotNull(operations.Reserve("q64", "s3"));
     }
 
     [Fact]
