@@ -30,6 +30,11 @@ public class JobTests : IDisposable
         helper.Send("Ping", new { });
         Assert.Equal("CORRUPT_PROTOCOL", helper.Error());
         Assert.True(helper.Process.WaitForExit(10000));
+
+        using var broken = new Helper(root);
+        broken.Process.StandardInput.WriteLine("not json");
+        Assert.Equal("CORRUPT_PROTOCOL", broken.Error());
+        Assert.True(broken.Process.WaitForExit(10000));
     }
 
     [Fact]

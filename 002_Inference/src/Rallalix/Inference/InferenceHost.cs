@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Globalization;
+using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
@@ -252,8 +253,14 @@ internal sealed class InferenceHost : IDisposable
             }
         }, null, 0, 1000);
         FrameReader reader = new(Console.OpenStandardInput(), 1_048_576);
-        var first = await reader.ReadLineAsync();
-        var handshake = first is null ? null : JsonSerializer.Deserialize<JsonObject>(first);
+        JsonObject? handshake = null;
+        // A first frame that is not UTF-8 JSON counts as missing.
+        try
+        {
+            var first = await reader.ReadLineAsync();
+            handshake = first is null ? null : JsonSerializer.Deserialize<JsonObject>(first);
+        }
+        catch (Exception exception) when (exception is JsonException or DecoderFallbackException) { }
         // A first frame that is missing or is not a hello stops the helper from processing any
         // further input.
         if (handshake?["messageType"]?.GetValue<string>() != "hello")
